@@ -57,6 +57,14 @@ namespace RenlaLix.Tests
         }
 
         [Fact]
+        public void GetDataUrl_EscapesSymbol()
+        {
+            string url = CreateProvider().GetDataUrl(new[] { "M&M.NS" });
+
+            Assert.Contains("symbol%20in%20%28%22M%26M.NS%22%29&diagnostics=false&", url);
+        }
+
+        [Fact]
         public void GetDataFromFile_ReadsTypedValuesAndAliases()
         {
             Dictionary<string, object> values = NewValues();
@@ -106,6 +114,16 @@ namespace RenlaLix.Tests
             Assert.True(values.ContainsKey("Ask"));
             Assert.Null(values["Ask"]);
             Assert.Equal(1.5, values["Bid"]);
+            Assert.False(values.ContainsKey("DividendPayDate2"));
+        }
+
+        [Fact]
+        public void GetDataFromFile_ReadsFileWithoutDividendPayDate()
+        {
+            Dictionary<string, object> values = NewValues();
+
+            Assert.Equal(0, Read("<Ask>1.5</Ask>", values));
+            Assert.Equal(1.5, values["Ask"]);
             Assert.False(values.ContainsKey("DividendPayDate2"));
         }
     }

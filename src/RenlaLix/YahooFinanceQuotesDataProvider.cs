@@ -129,9 +129,7 @@ namespace RenlaLix
                 return null;
             }
 
-            // The symbol is inserted unescaped inside the already URL-encoded quotes of the query,
-            // so only symbols needing no encoding form a valid address.
-            string url = string.Format(CultureInfo.InvariantCulture, "http://query.yahooapis.com/v1/public/yql?q=select%20*%20from%20yahoo.finance.quotes%20where%20symbol%20in%20%28%22{0}%22%29&diagnostics=false&env=store%3A%2F%2Fdatatables.org%2Falltableswithkeys", keys[0]);
+            string url = string.Format(CultureInfo.InvariantCulture, "http://query.yahooapis.com/v1/public/yql?q=select%20*%20from%20yahoo.finance.quotes%20where%20symbol%20in%20%28%22{0}%22%29&diagnostics=false&env=store%3A%2F%2Fdatatables.org%2Falltableswithkeys", Uri.EscapeDataString(keys[0]));
             return url;
         }
 
@@ -211,9 +209,7 @@ namespace RenlaLix
                         }
                     }
 
-                    // Throws KeyNotFoundException if the file had no DividendPayDate element; that
-                    // exception is not among those caught below and reaches the caller.
-                    string value = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(values["DividendPayDate"]);
+                    string value = values.ContainsKey("DividendPayDate") ? Microsoft.VisualBasic.CompilerServices.Conversions.ToString(values["DividendPayDate"]) : null;
 
 
                     if (!string.IsNullOrEmpty(value))
