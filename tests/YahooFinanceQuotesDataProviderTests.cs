@@ -102,6 +102,7 @@ namespace RenlaLix.Tests
             Assert.Equal(-1, provider.GetDataFromFile(keys, NewValues(), ""));
             Assert.Equal(-1, provider.GetDataFromFile(keys, NewValues(), missingFile));
             Assert.Equal(-1, provider.GetDataFromFile(keys, NewValues(), missingFolder));
+            Assert.Equal(-1, Read("<Ask>1.5</Ask", NewValues()));
         }
 
         [Fact]

@@ -249,6 +249,18 @@ namespace RenlaLix
             {
                 return -1;
             }
+            catch (XmlException ex)
+            {
+                return -1;
+            }
+            catch (IOException ex)
+            {
+                return -1;
+            }
+            catch (UnauthorizedAccessException ex)
+            {
+                return -1;
+            }
 
             return ret;
         }
