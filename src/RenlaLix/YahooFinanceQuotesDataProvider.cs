@@ -134,8 +134,8 @@ namespace RenlaLix
         }
 
         /// <summary>
-        /// Returns -1 on invalid arguments or a missing or unreadable file, 0 otherwise; values is
-        /// filled in place.
+        /// Returns -1 on invalid arguments or a missing, unreadable or malformed file, 0 otherwise;
+        /// values is filled in place.
         /// </summary>
         public int GetDataFromFile(System.Collections.Generic.IList<string> keys, System.Collections.Generic.IDictionary<string, object> values, string fileName)
         {
