@@ -129,8 +129,7 @@ namespace RenlaLix
                 return null;
             }
 
-            string url = string.Format(CultureInfo.InvariantCulture, "http://query.yahooapis.com/v1/public/yql?q=select%20*%20from%20yahoo.finance.quotes%20where%20symbol%20in%20%28%22{0}%22%29&diagnostics=false&env=store%3A%2F%2Fdatatables.org%2Falltableswithkeys", Uri.EscapeDataString(keys[0]));
-            return url;
+            return string.Format(CultureInfo.InvariantCulture, "http://query.yahooapis.com/v1/public/yql?q=select%20*%20from%20yahoo.finance.quotes%20where%20symbol%20in%20%28%22{0}%22%29&diagnostics=false&env=store%3A%2F%2Fdatatables.org%2Falltableswithkeys", Uri.EscapeDataString(keys[0]));
         }
 
         /// <summary>
@@ -153,8 +152,6 @@ namespace RenlaLix
             {
                 return -1;
             }
-
-            int ret = 0;
 
             try
             {
@@ -262,7 +259,7 @@ namespace RenlaLix
                 return -1;
             }
 
-            return ret;
+            return 0;
         }
 
         private static void GetValues(System.Xml.XmlTextReader reader, System.Collections.Generic.IDictionary<string, object> values)
@@ -294,10 +291,8 @@ namespace RenlaLix
 
         private static void AddValue(System.Collections.Generic.IDictionary<string, object> values, string name, string value)
         {
-            object newval;
-
+            object newval = null;
             string type = null;
-            newval = null;
 
             try
             {
