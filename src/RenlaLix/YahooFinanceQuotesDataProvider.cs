@@ -184,11 +184,11 @@ namespace RenlaLix
                             {
                                 // LastTradeTime arrives as a DateTime on the minimum date, so only
                                 // its TimeOfDay is added to the trade date.
-                                values["LastTradeDateTime"] = Microsoft.VisualBasic.CompilerServices.Conversions.ToDate(values["LastTradeDate"]).Add(Microsoft.VisualBasic.CompilerServices.Conversions.ToDate(values["LastTradeTime"]).TimeOfDay);
+                                values["LastTradeDateTime"] = ((DateTime)values["LastTradeDate"]).Add(((DateTime)values["LastTradeTime"]).TimeOfDay);
                             }
                             else if (values["LastTradeTime"] is TimeSpan)
                             {
-                                values["LastTradeDateTime"] = Microsoft.VisualBasic.CompilerServices.Conversions.ToDate(values["LastTradeDate"]).Add((System.TimeSpan)(values["LastTradeTime"]));
+                                values["LastTradeDateTime"] = ((DateTime)values["LastTradeDate"]).Add((System.TimeSpan)(values["LastTradeTime"]));
                             }
                         }
                     }
